@@ -476,7 +476,7 @@ namespace PastureBounds
             return Vector2.Dot(moveDir, n) > 0f ? -n : n;
         }
 
-        private static void ClosestPointOnSegment(Vector2 a, Vector2 b, Vector2 p, out float t, out Vector2 closest)
+        internal static void ClosestPointOnSegment(Vector2 a, Vector2 b, Vector2 p, out float t, out Vector2 closest)
         {
             // The point is projected onto ab and t is clamped to [0,1]. Example: a (0,0), b (4,0),
             // p (1,3) gives t 0.25 and closest (1,0), while p (6,1) clamps to t 1 and closest b. A
