@@ -36,15 +36,16 @@ internal static class Program
         {
             ghost.transform.position = corner * PenHalfSize;
             PlayerLoop.RunFrame(FrameTime);
+            Console.WriteLine($"Ghost at {ghost.transform.position}");
+            foreach (var line in ghost.GetComponentsInChildren<LineRenderer>())
+            {
+                Console.WriteLine($"  preview line to {line.GetPosition(1)}");
+            }
             player.PlacePiece();
             PlayerLoop.RunFrame(FrameTime);
-            Console.WriteLine($"Placed a stake at {ghost.transform.position}");
+            Console.WriteLine($"  placed; message: {MessageHud.instance.m_messages[MessageHud.instance.m_messages.Count - 1]}");
         }
         UnityEngine.Object.Destroy(ghost);
-        foreach (string message in MessageHud.instance.m_messages)
-        {
-            Console.WriteLine($"Message: {message}");
-        }
 
         foreach (var seg in PastureStake.ActiveSegments)
         {

@@ -4,7 +4,8 @@
  * ActiveSegments. Two stakes link when their anchors lie within MaxLinkDistance of each other on
  * the ground plane and no third stake is nearer than that to both, so a square pen links along
  * its sides and not across. A placement ghost (its ZNetView is not valid) is never listed and has
- * no barrier.
+ * no barrier; it draws preview lines to the stakes it would link to where it stands. A stake that
+ * the local player has just placed tells the player what it linked to.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,11 +16,16 @@ namespace PastureBounds
     {
         public static readonly List<PastureStake> ActiveStakeList = new List<PastureStake>();
         public static readonly List<PastureSegment> ActiveSegments = new List<PastureSegment>();
+        // Live ghosts, so that RefreshAllVisualStyles recolours their preview lines too.
+        private static readonly List<PastureStake> s_ghosts = new List<PastureStake>();
 
         private const float LineWidth = 0.05f;
 
         private ZNetView m_nview;
+        private Piece m_piece;
         private Transform m_anchor;
+        private bool m_hadCreatorOnAwake;
+        private readonly List<LineRenderer> m_previewLines = new List<LineRenderer>();
 
         public Vector3 AnchorPosition => (m_anchor != null ? m_anchor : transform).position;
 
@@ -28,18 +34,44 @@ namespace PastureBounds
         private void Awake()
         {
             m_nview = GetComponent<ZNetView>();
+            m_piece = GetComponent<Piece>();
             m_anchor = transform.Find("PB_LineAnchor");
             if (IsGhost)
             {
+                s_ghosts.Add(this);
                 return;
             }
 
+            // A stake that the world loads already has its creator here; a fresh placement gets it
+            // only after waking.
+            m_hadCreatorOnAwake = m_piece != null && m_piece.GetCreator() != 0L;
             ActiveStakeList.Add(this);
             RefreshAllStakeSegments();
         }
 
+        private void Start()
+        {
+            Player player = Player.m_localPlayer;
+            if (IsGhost || m_hadCreatorOnAwake || player == null || m_piece == null || m_piece.GetCreator() != player.GetPlayerID())
+            {
+                return;
+            }
+
+            int links = CountSegments(this);
+            string msg = links > 0
+                ? $"Pasture Stake linked to {links} stake(s)."
+                : $"No other Pasture Stake within {PastureBoundsPlugin.MaxLinkDistance.Value} m.";
+            PastureBoundsPlugin.ShowMessage(player, MessageHud.MessageType.Center, msg);
+        }
+
         private void Update()
         {
+            if (IsGhost)
+            {
+                UpdatePreview();
+                return;
+            }
+
             // Each segment is drawn by its first stake, so every line updates once a frame.
             foreach (PastureSegment seg in ActiveSegments)
             {
@@ -52,9 +84,46 @@ namespace PastureBounds
 
         private void OnDestroy()
         {
+            s_ghosts.Remove(this);
             if (ActiveStakeList.Remove(this))
             {
                 RefreshAllStakeSegments();
+            }
+        }
+
+        /// <summary>
+        /// Draws one line to each listed stake that the ghost would link to, with the ghost counted
+        /// as one more stake. Lines left over from an earlier spot are hidden.
+        /// </summary>
+        private void UpdatePreview()
+        {
+            List<Vector2> points = AnchorPointsXZ();
+            Vector3 anchor = AnchorPosition;
+            points.Add(new Vector2(anchor.x, anchor.z));
+            int ghost = points.Count - 1;
+            float maxDistance = PastureBoundsPlugin.MaxLinkDistance.Value;
+
+            int used = 0;
+            for (int j = 0; j < ghost; j++)
+            {
+                if (!ShouldLink(points, ghost, j, maxDistance))
+                {
+                    continue;
+                }
+                if (used == m_previewLines.Count)
+                {
+                    // Children of the ghost, so they go when it goes.
+                    var lineObject = new GameObject("PB_PreviewLine");
+                    lineObject.transform.SetParent(transform, false);
+                    m_previewLines.Add(AddLine(lineObject));
+                }
+                LineRenderer line = m_previewLines[used++];
+                line.gameObject.SetActive(true);
+                SetLine(line, anchor, ActiveStakeList[j].AnchorPosition, PastureBoundsPlugin.LineColor.Value);
+            }
+            for (int i = used; i < m_previewLines.Count; i++)
+            {
+                m_previewLines[i].gameObject.SetActive(false);
             }
         }
 
@@ -98,6 +167,10 @@ namespace PastureBounds
             foreach (PastureSegment seg in ActiveSegments)
             {
                 seg.UpdateLine();
+            }
+            foreach (PastureStake ghost in s_ghosts)
+            {
+                ghost.UpdatePreview();
             }
         }
 
