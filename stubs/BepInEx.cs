@@ -147,14 +147,13 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription
     {
+        // The description text is for a configuration manager's window, which the stand-in lacks.
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
             Tags = tags;
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
         public object[] Tags { get; }
     }
@@ -166,22 +165,22 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
+        private readonly T m_min;
+        private readonly T m_max;
+
         public AcceptableValueRange(T minValue, T maxValue)
         {
-            MinValue = minValue;
-            MaxValue = maxValue;
+            m_min = minValue;
+            m_max = maxValue;
         }
-
-        public T MinValue { get; }
-        public T MaxValue { get; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0)
+            if (m_min.CompareTo(value) > 0)
             {
-                return MinValue;
+                return m_min;
             }
-            return MaxValue.CompareTo(value) < 0 ? MaxValue : value;
+            return m_max.CompareTo(value) < 0 ? m_max : value;
         }
     }
 }

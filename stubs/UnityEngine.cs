@@ -145,8 +145,6 @@ namespace UnityEngine
             });
         }
 
-        public static Matrix4x4 identity => TRS(Vector3.zero, Quaternion.identity, Vector3.one);
-
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
             var r = new float[16];
@@ -201,7 +199,6 @@ namespace UnityEngine
         }
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public override string ToString() => $"RGBA({r:0.000}, {g:0.000}, {b:0.000}, {a:0.000})";
     }
 
     public struct Bounds
@@ -247,7 +244,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
 
         public static GameObject Instantiate(GameObject original) => Instantiate(original, null);
 
@@ -477,7 +473,6 @@ namespace UnityEngine
         public bool CompareTag(string value) => m_gameObject.CompareTag(value);
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInChildren<T>(bool includeInactive = false) => m_gameObject.GetComponentInChildren<T>(includeInactive);
     }
 
     public sealed class Transform : Component
@@ -779,12 +774,10 @@ namespace UnityEngine
 
         public Color color
         {
-            get => GetColor("_Color");
             set => SetColor("_Color", value);
         }
 
         public bool HasProperty(string property) => Array.IndexOf(shader.m_properties, property) >= 0;
-        public Color GetColor(string property) => m_colors.TryGetValue(property, out Color c) ? c : Color.white;
         public void SetColor(string property, Color value) => m_colors[property] = value;
     }
 

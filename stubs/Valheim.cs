@@ -365,7 +365,7 @@ public static class VanillaPrefabs
         guard.GetComponent<PrivateArea>().m_connectEffect = connect;
 
         Prefab(root, "Boar", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI));
-        Prefab(root, "Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player)).GetComponent<Player>().m_walkSpeed = 4f;
+        Prefab(root, "Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player));
 
         foreach (string item in new[] { "ElderBark", "Pukeberries", "Wood", "Resin", "Hammer" })
         {
