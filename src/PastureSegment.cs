@@ -82,7 +82,7 @@ namespace PastureBounds
             m_pulseStartTime = Time.time;
         }
 
-        public float CurrentAlpha()
+        private float CurrentAlpha()
         {
             float alpha = 0f;
             Player player = Player.m_localPlayer;
