@@ -83,7 +83,7 @@ public class Character : MonoBehaviour
     public bool HaveRider() => m_rider != null;
     public BaseAI GetBaseAI() => m_baseAI;
     public CapsuleCollider GetCollider() => m_collider;
-    public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
+    public float GetRadius() => m_collider.radius;
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
 
     // With a single peer the RPC lands here at once.
