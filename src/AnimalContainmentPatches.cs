@@ -211,8 +211,8 @@ namespace PastureBounds
                 if ((p - seg.MidXZ).sqrMagnitude > maxRange * maxRange)
                     continue;
 
-                ClosestPointOnSegment(seg.P0, seg.P1, p, out float t, out Vector2 seg1);
-                Vector2 toChar = p - seg1;
+                ClosestPointOnSegment(seg.P0, seg.P1, p, out float t, out Vector2 closest);
+                Vector2 toChar = p - closest;
                 float d = toChar.magnitude;
                 // The probe runs from the animal to avoidRadius ahead along its heading, so a
                 // segment can be picked even while the animal is still farther away than
@@ -255,10 +255,10 @@ namespace PastureBounds
             // Ends count as open only within 4% of the segment length from that end. Example of
             // the normal case: avoidRadius 1.2 and hitDist 0.3 give overlapNorm 0.75 and a normal
             // weight of 0.4125, while at an open end the weight is fixed at 0.45.
-            bool deepAtGateEnd = hitT <= 0.04f && hit.OpenEnd0;
-            bool deepAtPoleEnd = hitT >= 0.96f && hit.OpenEnd1;
+            bool nearOpenEnd0 = hitT <= 0.04f && hit.OpenEnd0;
+            bool nearOpenEnd1 = hitT >= 0.96f && hit.OpenEnd1;
             Vector2 steeredCandidate;
-            if (deepAtGateEnd || deepAtPoleEnd)
+            if (nearOpenEnd0 || nearOpenEnd1)
                 steeredCandidate = (tan + hitNormal * 0.45f).normalized;
             else
                 steeredCandidate = (tan + hitNormal * (0.55f * overlapNorm)).normalized;
@@ -269,7 +269,7 @@ namespace PastureBounds
 
             // Second-segment verify: at concave corners the steered direction may run into
             // another segment, so combine both normals when it does.
-            Vector2 steered = p + steeredCandidate * avoidRadius;
+            Vector2 steeredEnd = p + steeredCandidate * avoidRadius;
             // This second pass tests the steered probe against every other segment, using the same
             // height band and range cull as the first pass.
             for (int i = 0; i < segs.Count; i++)
@@ -285,9 +285,8 @@ namespace PastureBounds
                 ClosestPointOnSegment(other.P0, other.P1, p, out _, out Vector2 nearestS);
                 Vector2 toChar = p - nearestS;
                 float dist = toChar.magnitude;
-                bool crossing = SegmentsIntersect(p, steered, other.P0, other.P1);
-                float safetyMargin = avoidRadius;
-                if (dist >= safetyMargin && !crossing)
+                bool crossing = SegmentsIntersect(p, steeredEnd, other.P0, other.P1);
+                if (dist >= avoidRadius && !crossing)
                     continue;
 
                 Vector2 n;
