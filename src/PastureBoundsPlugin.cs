@@ -140,7 +140,7 @@ namespace PastureBounds
         {
             // One attributes object is shared by every entry. IsAdminOnly lets only admins change
             // these values, and Jotunn pushes the server's values to clients.
-            var section = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            var adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
 
             // AcceptableValueRange makes BepInEx clamp stored values, so a MaxLinkDistance of 80
             // is read as 50 and 1 is read as 2.
@@ -151,7 +151,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Maximum distance in meters between two linked Pasture Stakes.",
                     new AcceptableValueRange<float>(2f, 50f),
-                    section));
+                    adminOnly));
 
             AllowFollowingAnimalsToPass = Config.Bind(
                 "Containment",
@@ -160,7 +160,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Allow tamed animals that are actively following a player (or being ridden) to pass freely through boundaries.",
                     null,
-                    section));
+                    adminOnly));
 
             HammerLineAlpha = Config.Bind(
                 "Visuals",
@@ -169,7 +169,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Opacity of nearby boundary lines while the local player holds a Hammer (0 = invisible, 1 = opaque).",
                     new AcceptableValueRange<float>(0f, 1f),
-                    section));
+                    adminOnly));
 
             BumpPulseAlpha = Config.Bind(
                 "Visuals",
@@ -178,7 +178,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Peak opacity when a blocked tamed animal bumps or deflects off a boundary segment.",
                     new AcceptableValueRange<float>(0f, 1f),
-                    section));
+                    adminOnly));
 
             BumpPulseDuration = Config.Bind(
                 "Visuals",
@@ -187,7 +187,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Duration in seconds for the boundary bump pulse to fade back out.",
                     new AcceptableValueRange<float>(0.1f, 5f),
-                    section));
+                    adminOnly));
 
             LineColor = Config.Bind(
                 "Visuals",
@@ -196,7 +196,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Color of the Pasture Stake boundary lines and placement preview.",
                     null,
-                    section));
+                    adminOnly));
 
             // An empty string gives free placement, while text that parses to nothing valid falls
             // back to the default recipe.
@@ -207,7 +207,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Build recipe for the Pasture Stake as comma-separated ItemPrefab:Amount[:Recover] entries (e.g. 'ElderBark:1,Pukeberries:1' or 'Wood:2,Resin:1:false'). Leave empty for free placement.",
                     null,
-                    section));
+                    adminOnly));
 
             CraftingStation = Config.Bind(
                 "Recipe",
@@ -216,7 +216,7 @@ namespace PastureBounds
                 new ConfigDescription(
                     "Optional crafting station prefab required to build Pasture Stakes (e.g. 'piece_workbench', 'piece_stonecutter', 'forge'). Leave empty for none.",
                     null,
-                    section));
+                    adminOnly));
 
             // Each change is pushed to live stakes at once. BumpPulseAlpha and BumpPulseDuration
             // have no handler here; any use of them has to read the current value itself.
@@ -324,7 +324,7 @@ namespace PastureBounds
                 }
                 catch (Exception ex)
                 {
-                    Log.LogWarning($"Failed to render custom icon for PastureBounds_Stake, falling back to {BasePrefabName} icon: {ex.Message}");
+                    Log.LogWarning($"Failed to render custom icon for {StakePrefabName}, falling back to {BasePrefabName} icon: {ex.Message}");
                 }
             }
 
@@ -436,7 +436,7 @@ namespace PastureBounds
             // ':,;'.
             if (list.Count == 0)
             {
-                Log?.LogWarning($"BuildRecipe '{recipeStr}' contained no valid entries; falling back to 'ElderBark:1,Pukeberries:1'.");
+                Log?.LogWarning($"BuildRecipe '{recipeStr}' contained no valid entries; falling back to '{DefaultBuildRecipe}'.");
                 return new Jotunn.Configs.RequirementConfig[]
                 {
                     new Jotunn.Configs.RequirementConfig("ElderBark", 1, 0, true),
@@ -555,7 +555,7 @@ namespace PastureBounds
                 // resolve either, the list stays empty and the stake costs nothing.
                 if (list.Count == 0 && configs.Length > 0)
                 {
-                    Log?.LogWarning($"PastureBounds BuildRecipe '{recipeStr}' resolved 0 valid items; falling back to default 'ElderBark:1,Pukeberries:1'.");
+                    Log?.LogWarning($"PastureBounds BuildRecipe '{recipeStr}' resolved 0 valid items; falling back to default '{DefaultBuildRecipe}'.");
                     var elderBarkDrop = ResolveItemDrop("ElderBark");
                     var pukeberriesDrop = ResolveItemDrop("Pukeberries");
                     if (elderBarkDrop != null)
@@ -657,11 +657,11 @@ namespace PastureBounds
                         // Checks whether the worn object already has any collider. If it has none,
                         // the new object's colliders are carried over before the new object is
                         // switched off.
-                        var newColliders = wornObj.GetComponentsInChildren<Collider>(true);
-                        if (newColliders == null || newColliders.Length == 0)
+                        var wornColliders = wornObj.GetComponentsInChildren<Collider>(true);
+                        if (wornColliders == null || wornColliders.Length == 0)
                         {
-                            var oldColliders = newObj.GetComponentsInChildren<Collider>(true);
-                            foreach (var col in oldColliders)
+                            var newObjColliders = newObj.GetComponentsInChildren<Collider>(true);
+                            foreach (var col in newObjColliders)
                             {
                                 // A collider on the new object itself is copied onto the worn
                                 // object. Colliders on its children are moved to the root so they
